@@ -1,0 +1,18 @@
+using System.Windows.Forms;
+
+/// <summary>
+/// Contains the Windows Forms application startup configuration.
+/// </summary>
+internal static class ApplicationConfiguration
+{
+    /// <summary>
+    /// Initializes the application's configuration settings.
+    /// </summary>
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+
+    }
+}
