@@ -12,7 +12,7 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        // SystemAware DPI mode: net48 reads it from App.config (DpiAwareness).
 
     }
 }

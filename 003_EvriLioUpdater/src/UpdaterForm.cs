@@ -198,9 +198,9 @@ namespace EvriLioUpdater
 
             var totalBytes = response.Content.Headers.ContentLength;
 
-            await using var contentStream = await response.Content.ReadAsStreamAsync();
+            using var contentStream = await response.Content.ReadAsStreamAsync();
 
-            await using var fileStream = new FileStream(
+            using var fileStream = new FileStream(
                 destinationPath,
                 FileMode.Create,
                 FileAccess.Write,

@@ -56,7 +56,9 @@ namespace EvriLioHelper
         /// </summary>
         private static string GetHelperMutexName()
         {
-            string? sid = WindowsIdentity.GetCurrent().User?.Value ?? "unknown";
+            string? sid;
+            try { sid = WindowsIdentity.GetCurrent().User?.Value ?? "unknown"; }
+            catch (NotImplementedException) { sid = "unknown"; } // Mono has no user SID.
             sid = sid.Replace("-", "_");
 
             return $@"Local\EvriLioHelper_{sid}";
@@ -70,7 +72,7 @@ namespace EvriLioHelper
 
         public HelperAppContext()
         {
-            _syncContext = SynchronizationContext.Current;
+            _syncContext = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
 
             HelperPipeServer.ExitRequested += HelperPipeServer_ExitRequested;
 

@@ -43,15 +43,15 @@ namespace EvriLioHelper.Services
 
                     using StreamReader reader = new(
                         server,
-                        encoding: null!,
+                        encoding: Encoding.UTF8,
                         detectEncodingFromByteOrderMarks: true,
-                        bufferSize: -1,
+                        bufferSize: 1024,
                         leaveOpen: true);
 
                     using StreamWriter writer = new(
                         server,
                         encoding: new UTF8Encoding(false),
-                        bufferSize: -1,
+                        bufferSize: 1024,
                         leaveOpen: true)
                     {
                         AutoFlush = true
@@ -308,7 +308,9 @@ namespace EvriLioHelper.Services
         /// </summary>
         private static string GetPipeName()
         {
-            string? sid = WindowsIdentity.GetCurrent().User?.Value ?? "unknown";
+            string? sid;
+            try { sid = WindowsIdentity.GetCurrent().User?.Value ?? "unknown"; }
+            catch (NotImplementedException) { sid = "unknown"; } // Mono has no user SID.
             sid = sid.Replace("-", "_");
 
             return $"EvriLio_Helper_{sid}";

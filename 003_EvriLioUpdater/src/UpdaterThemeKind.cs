@@ -1,0 +1,8 @@
+namespace EvriLioUpdater
+{
+    public enum UpdaterThemeKind
+    {
+        Light,
+        Dark
+    }
+}

@@ -1,0 +1,103 @@
+using System.Runtime.CompilerServices;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EvriLio.Tests;
+
+/// <summary>
+/// Points every file and registry value the programs write at a temp folder, and runs forms on
+/// a UI thread of their own.
+/// </summary>
+internal static class TestEnvironment
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "EvriLioTests_" + Guid.NewGuid().ToString("N"));
+
+    public static string DataFolder => Path.Combine(Root, "data", "EvriLio");
+
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        Directory.CreateDirectory(Root);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+        Environment.SetEnvironmentVariable("EVRILIO_SETUP_RECORD", Path.Combine(Root, "setup_args.txt"));
+    }
+
+    // Mono's WinForms marshals async continuations to the first thread that made a control, so
+    // every form of the test run lives on this one thread.
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> UiWork = new();
+    private static readonly Thread UiThread = StartUiThread();
+
+    private static Thread StartUiThread()
+    {
+        var thread = new Thread(() =>
+        {
+            foreach (var work in UiWork.GetConsumingEnumerable())
+                work();
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.IsBackground = true;
+        thread.Start();
+        return thread;
+    }
+
+    /// <summary>Queues work on the UI thread; the task ends with it.</summary>
+    public static Task RunOnUiThread(Action work)
+    {
+        var done = new TaskCompletionSource<bool>();
+        UiWork.Add(() =>
+        {
+            try { work(); done.SetResult(true); }
+            catch (Exception ex) { done.SetException(ex); }
+        });
+        return done.Task;
+    }
+
+    /// <summary>Runs work on the UI thread while no form's message loop runs there.</summary>
+    public static T OnUiThread<T>(Func<T> work)
+    {
+        T result = default!;
+        RunOnUiThread(() => result = work()).GetAwaiter().GetResult();
+        return result;
+    }
+
+    /// <summary>Runs the form's message loop on the UI thread; the task ends when the loop ends.</summary>
+    public static Task StartUi(Func<Form> createForm, out Form form)
+    {
+        Form? created = null;
+        var shown = new ManualResetEventSlim();
+        var closed = RunOnUiThread(() =>
+        {
+            try
+            {
+                created = createForm();
+                created.Shown += (_, _) => shown.Set();
+                Application.Run(created);
+            }
+            finally
+            {
+                shown.Set();
+            }
+        });
+        Assert.True(shown.Wait(TimeSpan.FromSeconds(20)), "The form was not shown.");
+        form = created!;
+        return closed;
+    }
+
+    /// <summary>Reads or changes a shown form's controls on the UI thread.</summary>
+    public static T OnUi<T>(Control control, Func<T> work) => (T)control.Invoke(work);
+
+    /// <summary>Polls until the condition holds or the timeout passes.</summary>
+    public static bool WaitFor(Func<bool> condition, int timeoutMs = 20000)
+    {
+        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+        while (stopwatch.ElapsedMilliseconds < timeoutMs)
+        {
+            if (condition())
+                return true;
+            Thread.Sleep(100);
+        }
+        return condition();
+    }
+}
