@@ -1,0 +1,9 @@
+namespace EvriLio.Services;
+
+public enum ProductAccessStatus
+{
+    TrialActive,
+    TrialWarning,
+    TrialExpired,
+    Activated
+}

@@ -1,0 +1,348 @@
+using EvriLio.Core;
+using EvriLio.Models;
+using EvriLio.Services;
+
+namespace EvriLio.UI;
+
+/// <summary>
+/// The main window: the active profile's items as cards, with Add, Apply and Launch Now.
+/// </summary>
+public sealed class MainForm : Form
+{
+    private readonly PreloadSettings _settings;
+    private readonly bool _startedAtSignIn;
+    private readonly SimplerPanel _headerPanel = new() { Dock = DockStyle.Top, Height = 72 };
+    private readonly Label _titleLabel = new() { Text = "EvriLio", Location = new Point(14, 10), AutoSize = true };
+    private readonly Label _statusLabel = new() { Name = "statusLabel", Location = new Point(16, 40), Size = new Size(420, 22) };
+    private readonly SimplerDropDownCombo _profileCombo = new() { Name = "profileCombo", Size = new Size(180, 30), Anchor = AnchorStyles.Top | AnchorStyles.Right };
+    private readonly PreloadCardListPanel _cardList = new() { Name = "cardList", Dock = DockStyle.Fill };
+    private readonly Panel _bottomPanel = new() { Dock = DockStyle.Bottom, Height = 56 };
+    private readonly SimplerButton _addButton = new() { Name = "addButton", Text = "+", Size = new Size(44, 36), Location = new Point(12, 10) };
+    private readonly SimplerButton _applyButton = new() { Name = "applyButton", Text = "Apply", Size = new Size(100, 36), Anchor = AnchorStyles.Top | AnchorStyles.Right };
+    private readonly SimplerButton _launchButton = new() { Name = "launchButton", Text = "Launch Now", Size = new Size(120, 36), Anchor = AnchorStyles.Top | AnchorStyles.Right };
+    private readonly ContextMenuStrip _addMenu = new();
+    private ProductAccessState _access = new();
+    private PreloadProfile _profile = new();
+
+    public MainForm(PreloadSettings settings, bool startedAtSignIn)
+    {
+        _settings = settings;
+        _startedAtSignIn = startedAtSignIn;
+
+        Text = "EvriLio";
+        Font = new Font("Segoe UI", 9F);
+        ClientSize = new Size(640, 560);
+        MinimumSize = new Size(520, 420);
+        StartPosition = FormStartPosition.CenterScreen;
+
+        _titleLabel.Font = new Font("Segoe UI", 12F, FontStyle.Bold);
+        _headerPanel.Controls.Add(_titleLabel);
+        _headerPanel.Controls.Add(_statusLabel);
+        _headerPanel.Controls.Add(_profileCombo);
+
+        Controls.Add(_cardList);
+        Controls.Add(_bottomPanel);
+        Controls.Add(_headerPanel);
+
+        // Placed once the docked panels have their width, so the right anchors hold.
+        _profileCombo.Location = new Point(_headerPanel.Width - 196, 20);
+        _applyButton.Location = new Point(_bottomPanel.Width - 248, 10);
+        _launchButton.Location = new Point(_bottomPanel.Width - 136, 10);
+        _bottomPanel.Controls.AddRange([_addButton, _applyButton, _launchButton]);
+
+        _addMenu.Items.Add("Installed App...", null, (_, _) => AddInstalledApp());
+        _addMenu.Items.Add("Folder...", null, (_, _) => AddFolder());
+        _addMenu.Items.Add("Website", null, (_, _) => AddCard(new PreloadCardData { Kind = PreloadCardKind.Website, Path = "https://" }));
+
+        _addButton.Click += (_, _) => _addMenu.Show(_addButton, new Point(0, _addButton.Height));
+        _applyButton.Click += (_, _) => ApplyChanges();
+        _launchButton.Click += async (_, _) => await LaunchNowAsync();
+        _cardList.TestLaunchRequested += TestLaunchAsync;
+        _profileCombo.SelectedIndexChanged += (_, _) => SelectProfile(_profileCombo.SelectedIndex);
+
+        ApplyTheme();
+        RefreshAccessState();
+        LoadProfiles();
+    }
+
+    public PreloadCardListPanel CardList => _cardList;
+
+    /// <summary>
+    /// Saves the cards, in their order, as the active profile's items.
+    /// </summary>
+    public bool ApplyChanges()
+    {
+        if (!_cardList.TryValidateForApply(out var invalidCard, out var message))
+        {
+            PreloadMessageBox.ShowWarning(this, message);
+            invalidCard?.FocusLastValidationControl();
+            return false;
+        }
+
+        _cardList.SyncAllCardsToData();
+        _profile.Items = _cardList.Cards.Select((card, index) => ToItem(card.Data, index)).ToList();
+        SettingsService.Save(_settings);
+        return true;
+    }
+
+    public async Task LaunchNowAsync()
+    {
+        if (!_access.CanLaunchApps)
+        {
+            PreloadMessageBox.ShowWarning(this, _access.LaunchBlockedMessage);
+            return;
+        }
+
+        if (!_cardList.TryValidateForLaunch(out var invalidCard, out var message))
+        {
+            PreloadMessageBox.ShowWarning(this, message);
+            invalidCard?.FocusLastValidationControl();
+            return;
+        }
+
+        _cardList.SyncAllCardsToData();
+
+        var profile = new PreloadProfile
+        {
+            Id = _profile.Id,
+            Name = _profile.Name,
+            StartDelaySeconds = _profile.StartDelaySeconds,
+            Items = _cardList.Cards.Select((card, index) => ToItem(card.Data, index)).ToList()
+        };
+
+        await RunQueueAsync(progress => LaunchQueueService.LaunchProfileAsync(_settings, profile, progress));
+    }
+
+    /// <summary>
+    /// Runs a launch queue, showing each progress in the status bubble when ShowAppOpeningStatus
+    /// is on.
+    /// </summary>
+    private async Task RunQueueAsync(Func<Func<LaunchQueueProgress, Task>?, Task> run)
+    {
+        LaunchStatusBubble? bubble = null;
+        Func<LaunchQueueProgress, Task>? progress = null;
+
+        if (_settings.GlobalSettings.ShowAppOpeningStatus)
+        {
+            progress = p =>
+            {
+                if (bubble is null || bubble.IsDisposed)
+                    bubble = LaunchStatusBubble.ShowBottomRight(this, p.Title, p.Message);
+                else
+                    bubble.SetStatus(p.Title, p.Message);
+
+                return Task.CompletedTask;
+            };
+        }
+
+        _launchButton.Enabled = false;
+
+        try
+        {
+            await run(progress);
+        }
+        catch (Exception ex)
+        {
+            PreloadMessageBox.ShowError(this, "Launching stopped:\n\n" + ex.Message);
+        }
+        finally
+        {
+            _launchButton.Enabled = true;
+        }
+
+        if (bubble is not null && !bubble.IsDisposed)
+            await bubble.CloseAfterAsync(1500);
+    }
+
+    private async Task<string> TestLaunchAsync(PreloadCardData data)
+    {
+        if (!_access.CanLaunchApps)
+        {
+            PreloadMessageBox.ShowWarning(this, _access.LaunchBlockedMessage);
+            return _access.LaunchBlockedMessage;
+        }
+
+        var result = await LaunchQueueService.LaunchSingleItemAsync(_settings, ToItem(data, 0));
+        return result.Message;
+    }
+
+    private void RefreshAccessState()
+    {
+        _access = ProductAccessService.GetCurrentState();
+        _statusLabel.Text = _access.StatusText;
+
+        _cardList.Enabled = _access.CanUseApps;
+        _addButton.Enabled = _access.CanUseApps;
+        _applyButton.Enabled = _access.CanUseApps;
+    }
+
+    private void LoadProfiles()
+    {
+        if (_settings.Profiles.Count == 0)
+        {
+            _settings.Profiles.Add(new PreloadProfile { Id = "default", Name = "Default", IsDefault = true, StartDelaySeconds = 2 });
+        }
+
+        var advanced = _settings.AppMode.Equals("Advanced", StringComparison.OrdinalIgnoreCase);
+        var activeId = advanced ? _settings.AdvancedSettings.LastSelectedProfileId : _settings.BasicSettings.DefaultProfileId;
+        var index = Math.Max(0, _settings.Profiles.FindIndex(p => p.Id.Equals(activeId, StringComparison.OrdinalIgnoreCase)));
+
+        _profileCombo.Visible = advanced;
+        _profileCombo.Items.Clear();
+        _profileCombo.Items.AddRange(_settings.Profiles.Select(p => (object)p.Name));
+        _profileCombo.SelectedIndex = index;
+        SelectProfile(index);
+    }
+
+    private void SelectProfile(int index)
+    {
+        if (index < 0 || index >= _settings.Profiles.Count)
+            return;
+
+        _profile = _settings.Profiles[index];
+
+        if (_settings.AppMode.Equals("Advanced", StringComparison.OrdinalIgnoreCase))
+            _settings.AdvancedSettings.LastSelectedProfileId = _profile.Id;
+
+        _cardList.ClearCards();
+        _cardList.BeginBulkUpdate("Loading apps...");
+
+        foreach (var item in _profile.Items.OrderBy(i => i.Order))
+        {
+            _cardList.AddCard(new PreloadItemCard(ToCardData(item)));
+        }
+
+        _cardList.EndBulkUpdate();
+    }
+
+    private void AddCard(PreloadCardData data)
+    {
+        data.DoNotLaunchIfAlreadyRunning = _settings.GlobalSettings.DoNotLaunchIfAlreadyRunning;
+
+        var card = new PreloadItemCard(data);
+        _cardList.AddCard(card);
+        _cardList.ExpandOnly(card);
+    }
+
+    private void AddFolder()
+    {
+        using var dialog = new FolderBrowserDialog();
+
+        if (dialog.ShowDialog(this) == DialogResult.OK && !string.IsNullOrWhiteSpace(dialog.SelectedPath))
+        {
+            AddCard(new PreloadCardData
+            {
+                Kind = PreloadCardKind.Folder,
+                Name = Path.GetFileName(dialog.SelectedPath.TrimEnd(Path.DirectorySeparatorChar)),
+                Path = dialog.SelectedPath
+            });
+        }
+    }
+
+    private void AddInstalledApp()
+    {
+        using var dialog = new Form
+        {
+            Text = "Add Installed App",
+            ClientSize = new Size(460, 480),
+            StartPosition = FormStartPosition.CenterParent,
+            FormBorderStyle = FormBorderStyle.FixedDialog,
+            MinimizeBox = false,
+            MaximizeBox = false,
+            ShowInTaskbar = false,
+            BackColor = PreloadThemeManager.BackColor
+        };
+
+        var list = new InstalledAppsListControl { Name = "installedApps", Dock = DockStyle.Fill };
+        list.ApplyTheme(PreloadThemeManager.CurrentKind == PreloadThemeKind.Dark);
+        list.ItemActivated += (_, _) =>
+        {
+            if (list.SelectedApp is { } app)
+            {
+                AddCard(new PreloadCardData
+                {
+                    Kind = app.IsStoreApp ? PreloadCardKind.StoreApp : PreloadCardKind.App,
+                    Name = app.Name,
+                    Path = app.Path,
+                    IconPath = app.IconPath
+                });
+                dialog.Close();
+            }
+        };
+        dialog.Controls.Add(list);
+        dialog.Shown += async (_, _) =>
+        {
+            list.SetStatusText("Loading installed apps...");
+            var apps = await Task.Run(InstalledAppsService.GetInstalledApps);
+
+            if (!list.IsDisposed)
+                list.SetApps(apps);
+        };
+
+        dialog.ShowDialog(this);
+    }
+
+    private void ApplyTheme()
+    {
+        PreloadThemeManager.ApplyTheme(this, _settings.Theme);
+
+        var dark = PreloadThemeManager.CurrentKind == PreloadThemeKind.Dark;
+        _headerPanel.ApplyTheme(dark);
+        _titleLabel.ForeColor = PreloadThemeManager.TextColor;
+        _statusLabel.ForeColor = PreloadThemeManager.MutedTextColor;
+        _profileCombo.ApplyTheme(dark);
+        _cardList.ApplyTheme(dark);
+        _bottomPanel.BackColor = PreloadThemeManager.BackColor;
+        _addButton.ApplyTheme(dark, primary: false);
+        _applyButton.ApplyTheme(dark, primary: false);
+        _launchButton.ApplyTheme(dark, primary: true);
+        PreloadThemeManager.ApplyContextMenuTheme(_addMenu);
+    }
+
+    private static PreloadCardData ToCardData(PreloadItem item)
+    {
+        return new PreloadCardData
+        {
+            Id = item.Id,
+            Kind = Enum.TryParse<PreloadCardKind>(item.ItemType, true, out var kind) ? kind : PreloadCardKind.App,
+            Name = item.Name,
+            Path = item.Path,
+            ProcessName = item.ProcessName,
+            Enabled = item.Enabled,
+            DelaySeconds = item.DelaySeconds,
+            LaunchMode = item.LaunchMode,
+            Arguments = item.Arguments,
+            WorkingDirectory = item.WorkingDirectory,
+            RunLevel = item.RunLevel,
+            DoNotLaunchIfAlreadyRunning = item.DoNotLaunchIfAlreadyRunning,
+            BrowserMode = item.BrowserMode,
+            BrowserPath = item.BrowserPath,
+            IconPath = item.IconPath,
+            Notes = item.Notes
+        };
+    }
+
+    private static PreloadItem ToItem(PreloadCardData data, int order)
+    {
+        return new PreloadItem
+        {
+            Id = data.Id,
+            Order = order,
+            Enabled = data.Enabled,
+            Name = data.Name,
+            ItemType = data.Kind.ToString(),
+            Path = data.Path,
+            ProcessName = data.ProcessName,
+            Arguments = data.Arguments,
+            WorkingDirectory = data.WorkingDirectory,
+            RunLevel = data.RunLevel,
+            LaunchMode = data.LaunchMode,
+            BrowserMode = data.BrowserMode,
+            BrowserPath = data.BrowserPath,
+            DoNotLaunchIfAlreadyRunning = data.DoNotLaunchIfAlreadyRunning,
+            DelaySeconds = data.DelaySeconds,
+            IconPath = data.IconPath,
+            Notes = data.Notes
+        };
+    }
+}

@@ -1,0 +1,8 @@
+namespace EvriLio.UI;
+
+public enum PreloadCardValidationMode
+{
+    Apply,
+    Launch,
+    Test
+}

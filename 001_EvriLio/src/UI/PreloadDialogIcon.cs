@@ -1,0 +1,9 @@
+namespace EvriLio.UI;
+
+public enum PreloadDialogIcon
+{
+    Info,
+    Warning,
+    Error,
+    Question
+}

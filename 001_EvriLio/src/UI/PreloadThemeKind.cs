@@ -1,0 +1,7 @@
+namespace EvriLio.UI;
+
+public enum PreloadThemeKind
+{
+    Light,
+    Dark
+}

@@ -1,0 +1,8 @@
+namespace EvriLio.UI;
+
+public enum PreloadUpdateDialogResult
+{
+    None,
+    UpdateNow,
+    Later
+}
