@@ -94,19 +94,32 @@ public class HelperTests
     }
 
     [Fact]
-    public void Helper_runs_one_instance_and_serves_until_Exit()
+    public void Helper_serves_until_Exit()
     {
+        // Its own process: Mono's WinForms posts the exit to the first message loop of a process.
+        var helper = System.Diagnostics.Process.Start("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "EvriLioHelper.exe")}\"")!;
+        try
+        {
+            Assert.Contains($"\"processId\":{helper.Id}", Send(Command("Ping", Secret())));
+            Assert.Equal("OK", Send(Command("Exit", Secret())));
+            Assert.True(helper.WaitForExit(10000), "The helper did not close after Exit.");
+        }
+        finally
+        {
+            if (!helper.HasExited)
+                helper.Kill();
+        }
+    }
+
+    [Fact]
+    public void A_second_helper_returns_at_once()
+    {
+        using var firstInstance = new Mutex(true, @"Local\EvriLioHelper_unknown");
         var entryPoint = typeof(HelperPipeServer).Assembly.EntryPoint!;
-        var main = TestEnvironment.RunOnUiThread(() => entryPoint.Invoke(null, null));
 
-        Assert.Contains("\"status\":\"OK\"", Send(Command("Ping", Secret())));
-
-        // A second start while the first runs returns at once.
         var second = new Thread(() => entryPoint.Invoke(null, null));
         second.Start();
-        Assert.True(second.Join(5000));
 
-        Assert.Equal("OK", Send(Command("Exit", Secret())));
-        Assert.True(main.Wait(10000), "The helper did not close after Exit.");
+        Assert.True(second.Join(5000));
     }
 }

@@ -22,6 +22,65 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
         Environment.SetEnvironmentVariable("EVRILIO_SETUP_RECORD", Path.Combine(Root, "setup_args.txt"));
+        Environment.SetEnvironmentVariable("EVRILIO_SHELL_LOG", Path.Combine(Root, "shell.log"));
+
+        // The Windows shell stand-ins (stubs/shell) come first on PATH.
+        var folder = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(folder.FullName, "stubs", "shell")))
+            folder = folder.Parent!;
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(folder.FullName, "stubs", "shell") + ":" + Environment.GetEnvironmentVariable("PATH"));
+
+        // A folder that programs started at normal user level (nobody) can write to.
+        Directory.CreateDirectory(Shared);
+        System.Diagnostics.Process.Start("chmod", $"777 \"{Shared}\"")!.WaitForExit();
+    }
+
+    public static string Shared => Path.Combine(Root, "shared");
+
+    /// <summary>
+    /// A program that appends "user arguments" to Shared/launched.txt.
+    /// </summary>
+    public static string MakeRecordingProgram(string name)
+    {
+        var path = Path.Combine(Shared, name);
+        File.WriteAllText(path, "#!/bin/sh\necho \"$(id -un) $*\" >> \"" + Path.Combine(Shared, "launched.txt") + "\"\n");
+        System.Diagnostics.Process.Start("chmod", $"755 \"{path}\"")!.WaitForExit();
+        return path;
+    }
+
+    public static string[] Launched()
+    {
+        var path = Path.Combine(Shared, "launched.txt");
+        return File.Exists(path) ? File.ReadAllLines(path) : [];
+    }
+
+    public static void ClearLaunched() => File.Delete(Path.Combine(Shared, "launched.txt"));
+
+    /// <summary>A private field of a control or form.</summary>
+    public static T Field<T>(object target, string name) =>
+        (T)target.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(target)!;
+
+    /// <summary>Clicks a control (its OnClick, as a mouse or key click raises it) on the UI thread, without waiting.</summary>
+    public static void Click(Control control) =>
+        control.BeginInvoke(new Action(() => Protected(control, "OnClick", EventArgs.Empty)));
+
+    /// <summary>Presses a key on a control on the UI thread, without waiting.</summary>
+    public static void PressKey(Control control, Keys key) =>
+        control.BeginInvoke(new Action(() => Protected(control, "OnKeyDown", new KeyEventArgs(key))));
+
+    private static void Protected(Control control, string method, EventArgs args) =>
+        typeof(Control).GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(control, [args]);
+
+    /// <summary>Waits for an open form of the UI thread, such as a modal dialog, and returns it.</summary>
+    public static T WaitForForm<T>(Func<T, bool>? match = null) where T : Form
+    {
+        T? found = null;
+        Assert.True(WaitFor(() =>
+        {
+            found = Application.OpenForms.OfType<T>().FirstOrDefault(f => match?.Invoke(f) ?? true);
+            return found != null;
+        }), typeof(T).Name + " did not open.");
+        return found!;
     }
 
     // Mono's WinForms marshals async continuations to the first thread that made a control, so
