@@ -18,7 +18,7 @@ class Handler(http.server.SimpleHTTPRequestHandler):
     def do_GET(self):
         host = (self.headers.get("Host") or "").split(":")[0]
         if host in ("licensing.example", "license.example"):
-            body = json.dumps({"valid": False, "error": "License key is not valid."}).encode()
+            body = json.dumps({"valid": False, "error": "Invalid or inactive license key"}).encode()
             self.send_response(200)
             self.send_header("Content-Type", "application/json")
             self.send_header("Content-Length", str(len(body)))

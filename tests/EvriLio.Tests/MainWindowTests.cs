@@ -6,82 +6,10 @@ using Xunit;
 namespace EvriLio.Tests;
 
 /// <summary>
-/// EvriLio's main window as Program starts it. Run as root, EvriLio counts as elevated, so items
-/// at Normal level go through the helper, which the explorer stand-in starts as the user nobody.
+/// EvriLio's start, its cards, Apply and the launches, as Program and the main window join them.
 /// </summary>
-public class MainWindowTests : IDisposable
+public class MainWindowTests : MainWindowTestBase
 {
-    private MainForm? _form;
-    private Task? _closed;
-
-    public MainWindowTests()
-    {
-        TestEnvironment.ClearLaunched();
-    }
-
-    public void Dispose()
-    {
-        if (_form != null && !_form.IsDisposed)
-        {
-            TestEnvironment.OnUi(_form, () => { _form.Close(); return 0; });
-            _closed!.Wait(10000);
-        }
-
-        // A helper that a launch started is asked to leave, so the next test starts clean.
-        if (HelperPipeClient.SendExitAsync().GetAwaiter().GetResult())
-            TestEnvironment.WaitFor(() => HelperPipeClient.PingAsync().GetAwaiter().GetResult() == null, 5000);
-    }
-
-    internal static string Item(string name, string type, string path, int order, string extra = "") =>
-        $"{{\"name\":\"{name}\",\"itemType\":\"{type}\",\"path\":\"{path}\",\"order\":{order},\"delaySeconds\":0{extra}}}";
-
-    internal static void WriteSettings(string items, string global = "")
-    {
-        Directory.CreateDirectory(SettingsService.AppDataFolder);
-        File.WriteAllText(SettingsService.SettingsFilePath,
-            $"{{\"theme\":\"Dark\",\"globalSettings\":{{\"runQueueOnAppStart\":false{global}}}," +
-            $"\"profiles\":[{{\"id\":\"default\",\"name\":\"Default\",\"startDelaySeconds\":0,\"items\":[{items}]}}]}}");
-    }
-
-    private MainForm StartMain(string items, string global = "")
-    {
-        WriteSettings(items, global);
-        return StartMain();
-    }
-
-    private MainForm StartMain()
-    {
-        _closed = TestEnvironment.StartUi(() => new MainForm(SettingsService.LoadOrCreate(), false), out var form);
-        return _form = (MainForm)form;
-    }
-
-    private List<PreloadItemCard> Cards() => TestEnvironment.OnUi(_form!, () => _form!.CardList.Cards.ToList());
-
-    private static T Ui<T>(Control control, Func<T> work) => TestEnvironment.OnUi(control, work);
-
-    private void ClickMenu(PreloadItemCard card, string itemField)
-    {
-        var menu = TestEnvironment.Field<ContextMenuStrip>(_form!.CardList, "_cardMenu");
-        TestEnvironment.Click(TestEnvironment.Field<Control>(card, "_menuButton"));
-        TestEnvironment.WaitFor(() => Ui(_form, () => menu.Visible), 3000);
-        // Not waited for: Delete opens a modal confirmation.
-        _form.BeginInvoke(new Action(() =>
-        {
-            menu.Close();
-            TestEnvironment.Field<ToolStripMenuItem>(_form.CardList, itemField).PerformClick();
-        }));
-    }
-
-    /// <summary>Waits for PreloadMessageBox's dialog, reads its message and clicks a button.</summary>
-    internal static string AnswerDialog(string button)
-    {
-        var dialog = TestEnvironment.WaitForForm<PreloadDialogForm>();
-        var message = Ui(dialog, () => dialog.Controls.Find("labelMessage", false)[0].Text);
-        TestEnvironment.Click(Ui(dialog, () => dialog.Controls.Find(button, false)[0]));
-        Assert.True(TestEnvironment.WaitFor(() => dialog.IsDisposed || !dialog.Visible, 5000));
-        return message;
-    }
-
     [Fact]
     public void Start_repairs_broken_settings_and_shows_the_status_and_the_profile()
     {
@@ -89,6 +17,7 @@ public class MainWindowTests : IDisposable
         File.WriteAllText(SettingsService.SettingsFilePath, "{ not json");
         foreach (var old in Directory.GetFiles(SettingsService.AppDataFolder, "*.broken_*"))
             File.Delete(old);
+        UpdateTests.ServeManifest(null);
 
         var entryPoint = typeof(MainForm).Assembly.EntryPoint!;
         var run = TestEnvironment.RunOnUiThread(() => entryPoint.Invoke(null, [new string[0]]));
@@ -99,7 +28,8 @@ public class MainWindowTests : IDisposable
         Assert.StartsWith("Trial: 15 days left", Ui(form, () => form.Controls.Find("statusLabel", true)[0].Text));
         Assert.Empty(Ui(form, () => form.CardList.Cards.ToList()));
 
-        Ui(form, () => { form.Close(); return 0; });
+        // The close button only hides to the tray by default: the tray menu's Exit closes it.
+        Ui(form, () => { TestEnvironment.Field<ContextMenuStrip>(form, "_trayMenu").Items[2].PerformClick(); return 0; });
         Assert.True(run.Wait(10000));
     }
 

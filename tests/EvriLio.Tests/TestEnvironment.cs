@@ -30,6 +30,9 @@ internal static class TestEnvironment
             folder = folder.Parent!;
         Environment.SetEnvironmentVariable("PATH", Path.Combine(folder.FullName, "stubs", "shell") + ":" + Environment.GetEnvironmentVariable("PATH"));
 
+        // Windows always has the Run key that StartupService opens; a new Mono registry does not.
+        Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")!.Dispose();
+
         // A folder that programs started at normal user level (nobody) can write to.
         Directory.CreateDirectory(Shared);
         System.Diagnostics.Process.Start("chmod", $"777 \"{Shared}\"")!.WaitForExit();

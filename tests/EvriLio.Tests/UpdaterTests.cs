@@ -93,8 +93,15 @@ public class UpdaterTests
         TestEnvironment.RunOnUiThread(() => entryPoint.Invoke(null, new object[] { new[] { "--setupUrl=" + server.Url + "setup.exe", "--version=9.9.9" } })).Wait();
 
         Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "EvriLioUpdater", "SelfCopy", "EvriLioUpdater.exe")));
-        // Only the copy started in temp mode shows the window that runs the setup.
+        // Only the copy started in temp mode shows the window that runs the setup; it then closes.
         Assert.True(TestEnvironment.WaitFor(() => File.Exists(SetupRecord), 40000));
+        Assert.True(TestEnvironment.WaitFor(() => !System.Diagnostics.Process.GetProcesses().Any(IsTempCopy), 20000));
+    }
+
+    private static bool IsTempCopy(System.Diagnostics.Process process)
+    {
+        try { return File.ReadAllText($"/proc/{process.Id}/cmdline").Contains("SelfCopy"); }
+        catch { return false; }
     }
 
     [Fact]
