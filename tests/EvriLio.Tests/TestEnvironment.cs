@@ -143,6 +143,8 @@ internal static class TestEnvironment
             }
         });
         Assert.True(shown.Wait(TimeSpan.FromSeconds(20)), "The form was not shown.");
+        if (created is null)
+            closed.GetAwaiter().GetResult();
         form = created!;
         return closed;
     }
