@@ -23,6 +23,14 @@ public abstract class MainWindowTestBase : IDisposable
     {
         if (_form != null && !_form.IsDisposed)
         {
+            // A dialog that a failed test left open would hold the UI thread: it is closed first.
+            TestEnvironment.OnUi(_form, () =>
+            {
+                foreach (var open in Application.OpenForms.Cast<Form>().Where(f => f != _form).ToList())
+                    open.Close();
+                return 0;
+            });
+
             TestEnvironment.OnUi(_form, () => { _form.Close(); return 0; });
             _closed!.Wait(10000);
         }

@@ -88,6 +88,6 @@ public class UpdateTests : MainWindowTestBase
         form.BeginInvoke(new Action(() => _ = form.CheckForUpdatesAsync(manual: true)));
         dialog = TestEnvironment.WaitForForm<UpdateDialog>();
         TestEnvironment.Click(Ui(dialog, () => dialog.Controls.Find("buttonLater", true)[0]));
-        ServeManifest(null);
+        Assert.True(TestEnvironment.WaitFor(() => dialog.IsDisposed));
     }
 }

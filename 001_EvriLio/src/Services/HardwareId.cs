@@ -12,7 +12,7 @@ public static class HardwareId
 {
     public static string GetHwId()
     {
-        string machineGuid = "";
+        string machineGuid;
 
         using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
         {

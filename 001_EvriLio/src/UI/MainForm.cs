@@ -298,18 +298,7 @@ public sealed class MainForm : Form
     /// </summary>
     private async Task ActivateAsync()
     {
-        using var dialog = new Form
-        {
-            Text = "Activate EvriLio",
-            ClientSize = new Size(400, 120),
-            StartPosition = FormStartPosition.CenterParent,
-            FormBorderStyle = FormBorderStyle.FixedDialog,
-            MinimizeBox = false,
-            MaximizeBox = false,
-            ShowInTaskbar = false,
-            BackColor = PreloadThemeManager.BackColor,
-            ForeColor = PreloadThemeManager.TextColor
-        };
+        using var dialog = CreateDialog("Activate EvriLio", new Size(400, 120));
         var keyBox = new TextBox { Name = "licenseKeyBox", Location = new Point(16, 20), Size = new Size(368, 24) };
         var okButton = new SimplerButton { Name = "activateKeyButton", Text = "Activate", Location = new Point(184, 70), Size = new Size(96, 34) };
         var cancelButton = new SimplerButton { Name = "cancelKeyButton", Text = "Cancel", Location = new Point(288, 70), Size = new Size(96, 34) };
@@ -527,17 +516,7 @@ public sealed class MainForm : Form
 
     private void AddInstalledApp()
     {
-        using var dialog = new Form
-        {
-            Text = "Add Installed App",
-            ClientSize = new Size(460, 480),
-            StartPosition = FormStartPosition.CenterParent,
-            FormBorderStyle = FormBorderStyle.FixedDialog,
-            MinimizeBox = false,
-            MaximizeBox = false,
-            ShowInTaskbar = false,
-            BackColor = PreloadThemeManager.BackColor
-        };
+        using var dialog = CreateDialog("Add Installed App", new Size(460, 480));
 
         var list = new InstalledAppsListControl { Name = "installedApps", Dock = DockStyle.Fill };
         list.ApplyTheme(PreloadThemeManager.CurrentKind == PreloadThemeKind.Dark);
@@ -566,6 +545,22 @@ public sealed class MainForm : Form
         };
 
         dialog.ShowDialog(this);
+    }
+
+    private static Form CreateDialog(string text, Size clientSize)
+    {
+        return new Form
+        {
+            Text = text,
+            ClientSize = clientSize,
+            StartPosition = FormStartPosition.CenterParent,
+            FormBorderStyle = FormBorderStyle.FixedDialog,
+            MinimizeBox = false,
+            MaximizeBox = false,
+            ShowInTaskbar = false,
+            BackColor = PreloadThemeManager.BackColor,
+            ForeColor = PreloadThemeManager.TextColor
+        };
     }
 
     private void ApplyTheme()
