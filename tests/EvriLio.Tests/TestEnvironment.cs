@@ -19,6 +19,13 @@ internal static class TestEnvironment
     internal static void Initialize()
     {
         Directory.CreateDirectory(Root);
+
+        // test.runsettings gives the tests their own home, where Mono keeps the user's registry;
+        // each run starts with an empty one.
+        var home = Environment.GetEnvironmentVariable("HOME") ?? "";
+        Assert.StartsWith("/tmp/evrilio-test-home", home);
+        if (Directory.Exists(Path.Combine(home, ".mono")))
+            Directory.Delete(Path.Combine(home, ".mono"), true);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
         Environment.SetEnvironmentVariable("EVRILIO_SETUP_RECORD", Path.Combine(Root, "setup_args.txt"));
