@@ -12,7 +12,8 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        // SystemAware DPI mode: net48 reads it from App.config (DpiAwareness).
+        // SystemAware DPI mode: net48 takes it from app.manifest (dpiAware); an App.config
+        // section would stop Mono from reading any configuration, HTTPS included.
 
     }
 }

@@ -24,7 +24,7 @@ for name in $names; do
     grep -q " $name\$" /etc/hosts || echo "127.0.0.1 $name" >> /etc/hosts
 done
 "$here/stop.sh"
-nohup python3 "$here/server.py" "$folder" "$state/server.crt" "$state/server.key" > "$state/server.log" 2>&1 &
+nohup python3 -u "$here/server.py" "$folder" "$state/server.crt" "$state/server.key" > "$state/server.log" 2>&1 &
 echo $! > "$state/server.pid"
 for i in 1 2 3 4 5 6 7 8 9 10; do
     curl -s -o /dev/null https://updates.example/ && exit 0

@@ -14,9 +14,9 @@ public sealed class MainForm : Form
 {
     private readonly PreloadSettings _settings;
     private readonly bool _startedAtSignIn;
-    private readonly SimplerPanel _headerPanel = new() { Dock = DockStyle.Top, Height = 80 };
+    private readonly SimplerPanel _headerPanel = new() { Dock = DockStyle.Top, Height = 88 };
     private readonly Label _titleLabel = new() { Text = "EvriLio", Location = new Point(14, 10), AutoSize = true };
-    private readonly Label _statusLabel = new() { Name = "statusLabel", Location = new Point(16, 44), Size = new Size(400, 22) };
+    private readonly Label _statusLabel = new() { Name = "statusLabel", Location = new Point(16, 44), Size = new Size(420, 36) };
     private readonly SimplerDropDownCombo _profileCombo = new() { Name = "profileCombo", Size = new Size(180, 28), Anchor = AnchorStyles.Top | AnchorStyles.Right };
     private readonly SimplerButton _activateButton = new() { Name = "activateButton", Text = "Activate", Size = new Size(90, 28), Anchor = AnchorStyles.Top | AnchorStyles.Right };
     private readonly SimplerButton _settingsButton = new() { Name = "settingsButton", Text = "Settings", Size = new Size(90, 28), Anchor = AnchorStyles.Top | AnchorStyles.Right };
