@@ -47,9 +47,7 @@ public sealed class MainForm : Form
         StartPosition = FormStartPosition.CenterScreen;
 
         _titleLabel.Font = new Font("Segoe UI", 12F, FontStyle.Bold);
-        _headerPanel.Controls.Add(_titleLabel);
-        _headerPanel.Controls.Add(_statusLabel);
-        _headerPanel.Controls.AddRange([_profileCombo, _activateButton, _settingsButton, _updateButton]);
+        _headerPanel.Controls.AddRange([_titleLabel, _statusLabel, _profileCombo, _activateButton, _settingsButton, _updateButton]);
 
         Controls.Add(_cardList);
         Controls.Add(_bottomPanel);
@@ -104,7 +102,7 @@ public sealed class MainForm : Form
         }
 
         _cardList.SyncAllCardsToData();
-        _profile.Items = _cardList.Cards.Select((card, index) => ToItem(card.Data, index)).ToList();
+        _profile.Items = ItemsFromCards();
         SettingsService.Save(_settings);
         return true;
     }
@@ -131,7 +129,7 @@ public sealed class MainForm : Form
             Id = _profile.Id,
             Name = _profile.Name,
             StartDelaySeconds = _profile.StartDelaySeconds,
-            Items = _cardList.Cards.Select((card, index) => ToItem(card.Data, index)).ToList()
+            Items = ItemsFromCards()
         };
 
         await RunQueueAsync(progress => LaunchQueueService.LaunchProfileAsync(_settings, profile, progress));
@@ -582,6 +580,14 @@ public sealed class MainForm : Form
         _launchButton.ApplyTheme(dark, primary: true);
         PreloadThemeManager.ApplyContextMenuTheme(_addMenu);
         PreloadThemeManager.ApplyContextMenuTheme(_trayMenu);
+    }
+
+    /// <summary>
+    /// The cards' data as profile items, with Order from the card order.
+    /// </summary>
+    private List<PreloadItem> ItemsFromCards()
+    {
+        return _cardList.Cards.Select((card, index) => ToItem(card.Data, index)).ToList();
     }
 
     private static PreloadCardData ToCardData(PreloadItem item)
