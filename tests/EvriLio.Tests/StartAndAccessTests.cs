@@ -77,18 +77,23 @@ public class StartAndAccessTests : MainWindowTestBase
 
         TestEnvironment.Click(settingsButton);
         var dialog = TestEnvironment.WaitForForm<SettingsForm>();
-        Ui(dialog, () =>
+        var minutes = Ui(dialog, () =>
         {
             ((SimplerCheckBox)dialog.Controls.Find("StartWithWindows", true)[0]).Checked = true;
             ((SimplerDropDownCombo)dialog.Controls.Find("Theme", true)[0]).SelectedItem = "Light";
-            ((SimplerNumericUpDown)dialog.Controls.Find("ExitWaitMinutes", true)[0]).Value = 7;
-            return 0;
+            var numeric = (SimplerNumericUpDown)dialog.Controls.Find("ExitWaitMinutes", true)[0];
+            numeric.Increment = 0.5m;
+            numeric.Value = 7;
+            return numeric.Controls[0];
         });
+        // Two half steps with the up arrow make a whole minute.
+        TestEnvironment.PressKey(minutes, Keys.Up);
+        TestEnvironment.PressKey(minutes, Keys.Up);
         TestEnvironment.Click(Ui(dialog, () => dialog.Controls.Find("saveButton", true)[0]));
         Assert.True(TestEnvironment.WaitFor(() => dialog.IsDisposed));
 
         var saved = SettingsService.LoadOrCreate();
-        Assert.Equal(("Light", true, 7), (saved.Theme, saved.GlobalSettings.StartWithWindows, saved.GlobalSettings.ExitWaitMinutes));
+        Assert.Equal(("Light", true, 8), (saved.Theme, saved.GlobalSettings.StartWithWindows, saved.GlobalSettings.ExitWaitMinutes));
         Assert.Equal(PreloadThemeKind.Light, PreloadThemeManager.CurrentKind);
         using (var run = Registry.CurrentUser.OpenSubKey(RunKey)!)
         {
@@ -102,7 +107,10 @@ public class StartAndAccessTests : MainWindowTestBase
             Assert.Null(run.GetValue("EvriLio"));
             Assert.EndsWith("EvriLioHelper.exe\" --helper", (string)run.GetValue("EvriLioHelper")!);
         }
-        Assert.Contains("Register-ScheduledTask -TaskName $TaskName", File.ReadAllText(Environment.GetEnvironmentVariable("EVRILIO_SHELL_LOG")!));
+        var shellLog = File.ReadAllText(Environment.GetEnvironmentVariable("EVRILIO_SHELL_LOG")!);
+        Assert.Contains("Register-ScheduledTask -TaskName $TaskName", shellLog);
+        // The elevated script comes on the command line, not from a file that others could rewrite.
+        Assert.DoesNotContain("-File", shellLog);
 
         StartupService.ApplyStartupSettings(false, "Admin");
         using (var run = Registry.CurrentUser.OpenSubKey(RunKey)!)

@@ -11,8 +11,8 @@ using EvriLio.UI;
 namespace EvriLio.Services;
 
 /// <summary>
-/// Outcome of one launch attempt. WasSkipped is true only when the item was not started because it
-/// already counted as running.
+/// Outcome of one launch attempt. WasSkipped is true when the item was not started because it
+/// already counted as running or is disabled.
 /// </summary>
 public sealed class LaunchItemResult
 {
@@ -71,7 +71,7 @@ public static class LaunchQueueService
 
         if (!item.Enabled)
         {
-            return LaunchItemResult.SkippedAlreadyRunning(item.Name);
+            return new LaunchItemResult { WasSkipped = true, Message = item.Name + " is disabled. Skipped." };
         }
 
         // The helper is checked before launching so that a missing helper fails here rather than

@@ -99,7 +99,6 @@ public static class StartupService
 
     private static void CreateOrUpdateAdminStartupTask()
     {
-        var tempScriptPath = Path.Combine(Path.GetTempPath(), "EvriLio_CreateStartupTask.ps1");
         // Doubling single quotes escapes the path for the single-quoted PowerShell literal below.
         var escapedMainExePath = MainExePath.Replace("'", "''");
 
@@ -119,15 +118,11 @@ $Settings = New-ScheduledTaskSettingsSet -AllowStartIfOnBatteries -DontStopIfGoi
 
 Register-ScheduledTask -TaskName $TaskName -Action $Action -Trigger $Trigger -Principal $Principal -Settings $Settings -Force";
 
-        File.WriteAllText(tempScriptPath, script, System.Text.Encoding.UTF8);
-        // Both scripts reuse fixed names in the temp folder and are left there after running.
-        RunPowerShellScript(tempScriptPath, runAsAdmin: true);
+        RunPowerShellScript(script, runAsAdmin: true);
     }
 
     private static void RemoveAdminStartupTask()
     {
-        var tempScriptPath = Path.Combine(Path.GetTempPath(), "EvriLio_RemoveStartupTask.ps1");
-
         var script = $@"$TaskName = '{TaskName}'
 
 $task = Get-ScheduledTask -TaskName $TaskName -ErrorAction SilentlyContinue
@@ -136,21 +131,22 @@ if ($null -ne $task) {{
     Unregister-ScheduledTask -TaskName $TaskName -Confirm:$false
 }}";
 
-        File.WriteAllText(tempScriptPath, script, System.Text.Encoding.UTF8);
-        RunPowerShellScript(tempScriptPath, runAsAdmin: true);
+        RunPowerShellScript(script, runAsAdmin: true);
     }
 
     /// <summary>
+    /// The script itself goes on the command line (UTF-16, Base64), so no file is left where an
+    /// unelevated program could rewrite it before the elevated PowerShell runs it.
     /// UseShellExecute is required for the runas verb. The exit code is not read, so a failed
     /// script is silent, and if the UAC prompt is declined Process.Start throws Win32Exception to
     /// the caller.
     /// </summary>
-    private static void RunPowerShellScript(string scriptPath, bool runAsAdmin)
+    private static void RunPowerShellScript(string script, bool runAsAdmin)
     {
         var startInfo = new ProcessStartInfo
         {
             FileName = "powershell.exe",
-            Arguments = $"-NoProfile -ExecutionPolicy Bypass -File \"{scriptPath}\"",
+            Arguments = $"-NoProfile -ExecutionPolicy Bypass -EncodedCommand {Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(script))}",
             UseShellExecute = true,
             WindowStyle = ProcessWindowStyle.Hidden
         };

@@ -354,9 +354,10 @@ public sealed class LaunchStatusBubble : Form
                 ControlStyles.OptimizedDoubleBuffer |
                 ControlStyles.AllPaintingInWmPaint |
                 ControlStyles.UserPaint |
-                ControlStyles.ResizeRedraw |
-                ControlStyles.StandardClick,
+                ControlStyles.ResizeRedraw,
                 true);
+            // OnMouseUp raises Click itself, so the standard click (on by default) would be a second.
+            SetStyle(ControlStyles.StandardClick, false);
 
             Cursor = Cursors.Hand;
             TabStop = false;

@@ -1031,10 +1031,12 @@ public sealed class PreloadCardListPanel : Control
             Math.Max(10, Width - 48),
             48);
 
+        using var textFont = new Font("Segoe UI", 10F);
+
         TextRenderer.DrawText(
             graphics,
             text,
-            new Font("Segoe UI", 10F),
+            textFont,
             textRect,
             mainColor,
             TextFormatFlags.HorizontalCenter |

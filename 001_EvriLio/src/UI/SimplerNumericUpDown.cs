@@ -404,9 +404,9 @@ public sealed class SimplerNumericUpDown : UserControl
     {
         if (_box is null) return;
         _suppressTextUpdate = true;
-        // Only the whole part is shown, although _value can hold a fraction set through Value or
-        // Increment.
-        _box.Text = decimal.Truncate(_value).ToString();
+        // The whole value is shown, with a fraction set through Value or Increment, so that
+        // committing the text back keeps it.
+        _box.Text = _value.ToString();
         _suppressTextUpdate = false;
     }
 
