@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
+using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
@@ -35,7 +36,10 @@ namespace EvriLioHelper.Services
                         PipeDirection.InOut,
                         maxNumberOfServerInstances: 1,
                         transmissionMode: PipeTransmissionMode.Byte,
-                        options: PipeOptions.Asynchronous);
+                        options: PipeOptions.Asynchronous,
+                        inBufferSize: 0,
+                        outBufferSize: 0,
+                        pipeSecurity: CreatePipeSecurity());
 
                     await server.WaitForConnectionAsync(cancellationToken);
 
@@ -180,7 +184,7 @@ namespace EvriLioHelper.Services
                     {
                         FileName = command.Path,
                         UseShellExecute = true
-                    });
+                    })?.Dispose();
                 }
 
                 if (ShouldForceMinimize(command))
@@ -190,10 +194,15 @@ namespace EvriLioHelper.Services
                         if (websiteProcess != null)
                         {
                             await WindowHelper.ForceMinimizeProcessWindowAsync(websiteProcess, timeoutMs: 15000);
+                            websiteProcess.Dispose();
                         }
 
                         await WindowHelper.ForceMinimizeNewWindowsAsync(existingWindows, timeoutMs: 15000);
                     });
+                }
+                else
+                {
+                    websiteProcess?.Dispose();
                 }
 
                 return;
@@ -211,7 +220,7 @@ namespace EvriLioHelper.Services
                     FileName = "explorer.exe",
                     Arguments = $"shell:AppsFolder\\{command.Path}",
                     UseShellExecute = true
-                });
+                })?.Dispose();
 
                 if (ShouldForceMinimize(command))
                 {
@@ -235,7 +244,7 @@ namespace EvriLioHelper.Services
                 {
                     FileName = command.Path,
                     UseShellExecute = true
-                });
+                })?.Dispose();
 
                 if (ShouldForceMinimize(command))
                 {
@@ -283,10 +292,15 @@ namespace EvriLioHelper.Services
                     if (process != null)
                     {
                         await WindowHelper.ForceMinimizeProcessWindowAsync(process, timeoutMs: 15000);
+                        process.Dispose();
                     }
 
                     await WindowHelper.ForceMinimizeByProcessNameAsync(processName, timeoutMs: 15000);
                 });
+            }
+            else
+            {
+                process?.Dispose();
             }
         }
 
@@ -301,6 +315,25 @@ namespace EvriLioHelper.Services
         private static bool ShouldForceMinimize(HelperCommand command)
         {
             return command.LaunchMode.Equals("ForceMinimized", StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Only elevated processes may open the pipe: Administrators keep the full control that a
+        /// pipe's default DACL gives them, and a token that is not elevated holds that group for
+        /// deny only. The helper takes its commands from an elevated EvriLio, and any program of this
+        /// user can read the secret file. Mono has no pipe ACLs.
+        /// </summary>
+        private static PipeSecurity? CreatePipeSecurity()
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return null;
+
+            PipeSecurity security = new();
+            security.AddAccessRule(new PipeAccessRule(
+                new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
+                PipeAccessRights.FullControl,
+                AccessControlType.Allow));
+            return security;
         }
 
         /// <summary>
