@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using EvriLio.Services;
 
 namespace EvriLioUpdater
 {
@@ -242,6 +243,14 @@ namespace EvriLioUpdater
         {
             if (string.IsNullOrWhiteSpace(setupPath) || !File.Exists(setupPath))
                 throw new FileNotFoundException("Setup file was not found.", setupPath);
+
+            // The setup runs elevated: it stays open for reading, so nothing can rewrite or swap it
+            // until it has finished, and it must carry the publisher's valid signature. Mono has no
+            // signature check (wintrust.dll).
+            using var setupLock = new FileStream(setupPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT && !RuntimePackageService.IsPackageFileReady(setupPath))
+                throw new InvalidOperationException("The downloaded setup is not signed by the publisher.");
 
             var installerArgs = "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART";
 

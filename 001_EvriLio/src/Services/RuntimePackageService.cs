@@ -3,7 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace EvriLio.Services;
 
-public static class RuntimePackageService
+internal static class RuntimePackageService
 {
     /// <summary>
     /// Compared case-insensitively against the signing certificate's simple name, then searched as
@@ -75,9 +75,9 @@ public static class RuntimePackageService
 
     /// <summary>
     /// The trust check runs before the publisher check, so the certificate name is only read from a
-    /// file whose signature verified.
+    /// file whose signature verified. The updater checks its downloaded setup with it too.
     /// </summary>
-    private static bool IsPackageFileReady(string path)
+    internal static bool IsPackageFileReady(string path)
     {
         try
         {
