@@ -478,7 +478,7 @@ internal sealed class InstalledAppsListControl : Control
         // bottom. Its height is never below 1.
         return new Rectangle(
             Width - ScrollBarWidth - 8,
-            ScrollBarWidth,
+            12,
             ScrollBarWidth,
             Math.Max(1, Height - 24));
     }
@@ -504,7 +504,7 @@ internal sealed class InstalledAppsListControl : Control
             scrollBar.X,
             scrollBar.Y + ScrollButtonSize,
             scrollBar.Width,
-            Math.Max(1, scrollBar.Height - MinThumbHeight));
+            Math.Max(1, scrollBar.Height - ScrollButtonSize * 2));
     }
 
     private Rectangle GetThumbRect()
@@ -667,7 +667,7 @@ internal sealed class InstalledAppsListControl : Control
                 }
 
                 // The 28 px icon box sits 14 px into a 58 px row, near its vertical centre.
-                Rectangle iconRect = new Rectangle(rowRect.X + 10, rowRect.Y + ScrollButtonSize, MinThumbHeight, MinThumbHeight);
+                Rectangle iconRect = new Rectangle(rowRect.X + 10, rowRect.Y + 14, 28, 28);
                 DrawAppIconOrFallback(e.Graphics, app, iconRect);
 
                 TextRenderer.DrawText(

@@ -334,9 +334,8 @@ public sealed class LaunchStatusBubble : Form
             SimplerDrawing.DrawRoundedRectangle(e.Graphics, pen, bounds, BubbleRadius);
         }
 
-        // The accent dot shares its x offset with the screen margin value, to the left of the text
-        // column at 42 px.
-        var dot = new Rectangle(ScreenMargin, 32, 10, 10);
+        // The accent dot sits to the left of the text column at 42 px.
+        var dot = new Rectangle(18, 32, 10, 10);
 
         using var dotBrush = new SolidBrush(PreloadThemeManager.AccentColor);
         e.Graphics.FillEllipse(dotBrush, dot);

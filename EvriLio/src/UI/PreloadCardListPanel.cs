@@ -40,7 +40,7 @@ public sealed class PreloadCardListPanel : Control
     private bool _bulkUpdating;
     private bool _showLoading;
     private ContextMenuStrip? _cardMenu;
-    private ToolStripMenuItem? _launchNowItem;
+    private ToolStripMenuItem? _testLaunchItem;
     private ToolStripMenuItem? _moveUpItem;
     private ToolStripMenuItem? _moveDownItem;
     private ToolStripMenuItem? _toggleEnabledItem;
@@ -107,13 +107,13 @@ public sealed class PreloadCardListPanel : Control
     {
         _cardMenu = new ContextMenuStrip();
 
-        _launchNowItem = new ToolStripMenuItem("Test Launch");
+        _testLaunchItem = new ToolStripMenuItem("Test Launch");
         _moveUpItem = new ToolStripMenuItem("Move Up");
         _moveDownItem = new ToolStripMenuItem("Move Down");
         _toggleEnabledItem = new ToolStripMenuItem("Disable");
         _deleteItem = new ToolStripMenuItem("Delete");
 
-        _launchNowItem.Click += (_, _) =>
+        _testLaunchItem.Click += (_, _) =>
         {
             if (_menuCard is not null)
             {
@@ -159,7 +159,7 @@ public sealed class PreloadCardListPanel : Control
             }
         };
 
-        _cardMenu.Items.Add(_launchNowItem);
+        _cardMenu.Items.Add(_testLaunchItem);
         _cardMenu.Items.Add(new ToolStripSeparator());
         _cardMenu.Items.Add(_moveUpItem);
         _cardMenu.Items.Add(_moveDownItem);
