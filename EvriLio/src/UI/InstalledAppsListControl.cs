@@ -729,15 +729,14 @@ internal sealed class InstalledAppsListControl : Control
         if (string.IsNullOrWhiteSpace(iconSource))
             return null;
 
-        string key = iconSource;
-        if (_iconCache.TryGetValue(key, out Image? cached))
+        if (_iconCache.TryGetValue(iconSource, out Image? cached))
             return cached;
 
         Image? loaded = LoadIconImage(iconSource);
         // Null results are stored too, so a missing or unreadable icon is tried once and then
         // drawn with the fallback on every later paint. Keys compare without case, so paths that
         // differ only in case share one entry.
-        _iconCache[key] = loaded;
+        _iconCache[iconSource] = loaded;
         return loaded;
     }
 

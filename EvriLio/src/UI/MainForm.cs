@@ -462,7 +462,7 @@ public sealed class MainForm : Form
 
         _profileCombo.Visible = advanced;
         _profileCombo.Items.Clear();
-        _profileCombo.Items.AddRange(_settings.Profiles.Select(p => (object)p.Name));
+        _profileCombo.Items.AddRange(_settings.Profiles.Select(p => p.Name));
         _profileCombo.SelectedIndex = index;
         SelectProfile(index);
     }

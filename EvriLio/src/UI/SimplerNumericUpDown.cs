@@ -287,7 +287,6 @@ public sealed class SimplerNumericUpDown : UserControl
         using (SolidBrush backgroundBrush = new SolidBrush(backgroundColor))
             SimplerDrawing.FillRoundedRectangle(e.Graphics, backgroundBrush, outerRect, 3);
 
-        Rectangle buttonRect = new Rectangle(Width - ButtonWidth, 1, ButtonWidth - 1, Height - 2);
         Rectangle upRect = GetUpRect();
         Rectangle downRect = GetDownRect();
 
