@@ -91,7 +91,7 @@ namespace EvriLioUpdater
 
                 if (isDark)
                 {
-                    int captionColor = ColorTranslator.ToWin32(Color.FromArgb(18, 18, 21));
+                    int captionColor = ColorTranslator.ToWin32(BackColor);
                     int textColor = ColorTranslator.ToWin32(Color.White);
 
                     DwmSetWindowAttribute(form.Handle, DWMWA_CAPTION_COLOR, ref captionColor, Marshal.SizeOf<int>());

@@ -78,7 +78,7 @@ public sealed class SimplerComboPopupList : Control
             var row = new Rectangle(0, i * ItemHeight, Width, ItemHeight);
             if (i == _selectedIndex)
             {
-                using var brush = new SolidBrush(Color.FromArgb(64, 123, 255));
+                using var brush = new SolidBrush(PreloadThemeManager.AccentColor);
                 e.Graphics.FillRectangle(brush, row);
             }
             TextRenderer.DrawText(e.Graphics, Items[i]?.ToString() ?? "", Font, new Rectangle(8, row.Y, Width - 16, ItemHeight),
