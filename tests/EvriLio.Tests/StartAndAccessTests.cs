@@ -8,7 +8,7 @@ namespace EvriLio.Tests;
 
 /// <summary>
 /// EvriLio's start (queue, tray, settings), updates, licence and trial, against the stand-in
-/// update and licence server (stubs/server) where a job talks to a server.
+/// update and licence server (stubs/server) where EvriLio talks to a server.
 /// </summary>
 public class StartAndAccessTests : MainWindowTestBase
 {
